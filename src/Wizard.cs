@@ -113,11 +113,15 @@ internal class Wizard : Form {
                 txtPath.Text = def;
             } else { Go(2); DoInstall(); }
         }
-        else if (step == 2 && bar.Value >= 100) {
-            // Launches the path Installer recorded on its last run, with that install folder as
-            // the working directory. A launch failure is ignored so the wizard still closes.
-            if (chkRun.Checked) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Installer.LastExe) { WorkingDirectory = Installer.LastDest, UseShellExecute = true }); } catch { } }
-            if (chkVisit.Checked) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.helan-hotel.example/") { UseShellExecute = true }); } catch { } }
+        else if (step == 2) {
+            // After a failed install the bar stops short of 100 and 关闭 only closes: no client was
+            // written to start.
+            if (bar.Value >= 100) {
+                // Launches the path Installer recorded on its last run, with that install folder as
+                // the working directory. A launch failure is ignored so the wizard still closes.
+                if (chkRun.Checked) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Installer.LastExe) { WorkingDirectory = Installer.LastDest, UseShellExecute = true }); } catch { } }
+                if (chkVisit.Checked) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.helan-hotel.example/") { UseShellExecute = true }); } catch { } }
+            }
             Close();
         }
     }

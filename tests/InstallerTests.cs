@@ -51,6 +51,16 @@ public class InstallerTests : IDisposable
         return (T)typeof(Wizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w);
     }
 
+    // A shown wizard, moved on from its welcome page by its own 下一步 button.
+    private static Wizard LocationPage(out Button next)
+    {
+        Wizard w = new Wizard();
+        w.Show();
+        next = Field<Button>(w, "btnNext");
+        next.PerformClick();
+        return w;
+    }
+
     [Fact]
     public void SilentFormsInstallIntoTheirFolder()
     {
@@ -131,11 +141,9 @@ public class InstallerTests : IDisposable
     public void WizardInstallsThenStartsTheClient()
     {
         string dest = Path.Combine(root, "CalviTor");
-        using (Wizard w = new Wizard())
+        Button next;
+        using (Wizard w = LocationPage(out next))
         {
-            w.Show();
-            Button next = Field<Button>(w, "btnNext");
-            next.PerformClick();
             Field<TextBox>(w, "txtPath").Text = root;
             next.PerformClick();
             Assert.Equal("安装完成", Field<Panel[]>(w, "pages")[2].Controls["title"].Text);
@@ -150,15 +158,35 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void CloseAfterFailedInstallStartsNothing()
+    {
+        // An earlier install leaves a client that 关闭 must not start; a folder where the new client
+        // goes makes writing it fail.
+        Assert.Equal(0, Main("/S:" + Path.Combine(root, "earlier")));
+        string dest = Path.Combine(root, "CalviTor");
+        Directory.CreateDirectory(Path.Combine(dest, "CalviTor.exe"));
+        Button next;
+        using (Wizard w = LocationPage(out next))
+        {
+            Field<TextBox>(w, "txtPath").Text = dest;
+            next.PerformClick();
+            Assert.Equal("安装失败（错误码 4）", Field<Label>(w, "lblStatus").Text);
+            Assert.Equal("关闭", next.Text);
+            next.PerformClick();
+            Assert.True(w.IsDisposed);
+        }
+        System.Threading.Thread.Sleep(1000);
+        Assert.Empty(Running(root));
+    }
+
+    [Fact]
     public void LocationPageHintsAtEarlierInstalls()
     {
         string last = Path.Combine(root, "CalviTor");
         Assert.Equal(0, Main("/S:" + last));
-        using (Wizard w = new Wizard())
+        Button next;
+        using (Wizard w = LocationPage(out next))
         {
-            w.Show();
-            Button next = Field<Button>(w, "btnNext");
-            next.PerformClick();
             TextBox path = Field<TextBox>(w, "txtPath");
             Control state = Field<Panel[]>(w, "pages")[1].Controls[2];
             Assert.Equal(last, path.Text);
