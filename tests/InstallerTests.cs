@@ -28,7 +28,7 @@ public class InstallerTests : IDisposable
 
     public void Dispose()
     {
-        foreach (int pid in Running(root).Concat(Running(Default))) Process.GetProcessById(pid).Kill();
+        foreach (int pid in Running(root)) Process.GetProcessById(pid).Kill();
         Directory.Delete(root, true);
     }
 
