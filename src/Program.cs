@@ -53,8 +53,7 @@ internal static class Program
         // form is given. The return code of Run becomes the process exit code.
         if (!string.IsNullOrEmpty(silentDir))
         {
-            int rc = Installer.Run(silentDir, null, null);
-            return rc;
+            return Installer.Run(silentDir, null, null);
         }
 
         // 弹图形界面
