@@ -204,14 +204,14 @@ internal static class Installer
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalviTor"),
                 Path.Combine(Path.GetTempPath(), "CalviTor")
             };
-            bool ok2 = false;
+            bool found = false;
             foreach (string cand in candidates)
             {
-                string sub;
-                if (Writable(cand, out sub)) { lg("改用: " + cand); dest = cand; ok2 = true; break; }
-                lg("  " + cand + " 也不可写（" + sub + "）");
+                string candErr;
+                if (Writable(cand, out candErr)) { lg("改用: " + cand); dest = cand; found = true; break; }
+                lg("  " + cand + " 也不可写（" + candErr + "）");
             }
-            if (!ok2)
+            if (!found)
             {
                 lg("没有可写目录。请点「上一步」换一个位置，建议用默认的用户目录。");
                 // Return codes: 2 means no writable folder, 3 means the main program resource is
