@@ -62,11 +62,11 @@ internal class Wizard : Form {
         txtPath = new TextBox { Text = d, Location = new Point(38, 108), Size = new Size(430, 28), Font = new Font("Microsoft YaHei", 9.5f) };
         Label lblState = new Label { Text = Installer.IsInstalled(d) ? "✔ 检测到已安装，将直接覆盖升级（保留登录数据，不用先卸载）" : "", Font = new Font("Microsoft YaHei", 9f), ForeColor = Color.FromArgb(5, 150, 105), Location = new Point(38, 142), Size = new Size(540, 22) };
         p.Controls.Add(lblState);
-        Button bb = new Button { Text = "浏览…", Location = new Point(476, 107), Size = new Size(80, 30), FlatStyle = FlatStyle.System };
+        Button btnBrowse = new Button { Text = "浏览…", Location = new Point(476, 107), Size = new Size(80, 30), FlatStyle = FlatStyle.System };
         // The chosen folder goes through ResolveDest before it is shown. A protected folder only
         // gets a warning here; the hard check happens again in Next.
-        bb.Click += (s, e) => { using (FolderBrowserDialog fbd = new FolderBrowserDialog()) { fbd.Description = "选择安装位置（程序会在该目录下新建 CalviTor 文件夹）"; fbd.SelectedPath = txtPath.Text; fbd.ShowNewFolderButton = true; if (fbd.ShowDialog() == DialogResult.OK) { string chosen = Installer.ResolveDest(fbd.SelectedPath); txtPath.Text = chosen; if (Installer.IsProtectedDir(chosen)) { MessageBox.Show(this, "「" + chosen + "」是系统目录，普通安装会写不进去。\n请换一个自己的目录，例如 D:\\Apps 或默认位置。", "这个位置不行", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); } } } };
-        p.Controls.Add(txtPath); p.Controls.Add(bb);
+        btnBrowse.Click += (s, e) => { using (FolderBrowserDialog fbd = new FolderBrowserDialog()) { fbd.Description = "选择安装位置（程序会在该目录下新建 CalviTor 文件夹）"; fbd.SelectedPath = txtPath.Text; fbd.ShowNewFolderButton = true; if (fbd.ShowDialog() == DialogResult.OK) { string chosen = Installer.ResolveDest(fbd.SelectedPath); txtPath.Text = chosen; if (Installer.IsProtectedDir(chosen)) { MessageBox.Show(this, "「" + chosen + "」是系统目录，普通安装会写不进去。\n请换一个自己的目录，例如 D:\\Apps 或默认位置。", "这个位置不行", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); } } } };
+        p.Controls.Add(txtPath); p.Controls.Add(btnBrowse);
         // 选择新路径时，实时提示：该处是否已有旧版（提前感知，安装会原地覆盖保留数据）。
         txtPath.TextChanged += (s, e) => { try { string np = (txtPath.Text ?? "").Trim(); if (Installer.IsInstalled(np)) { lblState.Text = "✔ 检测到已安装，将直接覆盖升级（保留登录数据，不用先卸载）"; lblState.ForeColor = Color.FromArgb(5, 150, 105); } else { string li = Installer.LastInstallPath(); if (li.Length > 0 && !string.Equals(li, np, StringComparison.OrdinalIgnoreCase) && Installer.IsInstalled(li)) { lblState.Text = "⚠ 另一个目录已有安装（" + li + "），这里会再装一份"; lblState.ForeColor = Color.FromArgb(180, 83, 9); } else { lblState.Text = ""; } } } catch { } };
         p.Controls.Add(new Label { Text = "提示：普通使用建议保留默认位置。\n想装到其他盘，点「浏览」选择即可。", Font = new Font("Microsoft YaHei", 9f), ForeColor = Color.FromArgb(120, 128, 138), Location = new Point(38, 176), Size = new Size(540, 56) });
